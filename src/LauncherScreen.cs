@@ -1,0 +1,8 @@
+namespace BrabeTro
+{
+    public enum LauncherScreen
+    {
+        Home,
+        Settings
+    }
+}

@@ -1,0 +1,7 @@
+namespace BrabeTro
+{
+    public enum Server
+    {
+        Bradaza
+    }
+}
