@@ -647,6 +647,10 @@ namespace BrabeTro
                 catch
                 {
                 }
+                finally
+                {
+                    process.Dispose();
+                }
             }
         }
 
@@ -867,9 +871,9 @@ namespace BrabeTro
                     File.WriteAllBytes(_resSystemOptionPath, data.Bytes);
                 }
 
-                SettingsMessageText.Text = $"Saved {width}x{height}{(mode == 0 ? " (Window)." : " (Wide).")}";
                 // Re-reading shows what actually landed on disk.
                 ReloadOptionData();
+                SettingsMessageText.Text = $"Saved {width}x{height}{(mode == 0 ? " (Window)." : " (Wide).")}";
             }
             catch (Exception ex)
             {
